@@ -1179,14 +1179,11 @@ namespace DS
 
             if (m_htFileExtensions.ContainsKey(sExt))
             {
-                sFilters = m_htFileExtensions[sExt] + "|*" + sExt;
+                // In the host's form, which SelectReferenceToAttach parses
+                sFilters = m_htFileExtensions[sExt] + " (*" + sExt + ")";
                 alValidExt.Add(sExt);
             }
             
-            if (!string.IsNullOrEmpty(sFilters))
-            {
-                sFilters += "||";
-            }
             return sFilters;
         }
 

@@ -787,8 +787,8 @@ namespace PWIntegratorNet
 
         #region Explorer
         /// <summary>
-        /// The server's explorer asks the running applications to open one of its documents
-        /// (dmsNNNNN\name), as its DDE message would.
+        /// The server's explorer opens one of its documents (dmsNNNNN\name): it checks it out, or
+        /// copies it out when asked for read-only, and asks the running applications to open it.
         /// </summary>
         public static void OpenFromExplorer(string sServerPath, bool? bReadOnly)
         {
@@ -800,7 +800,9 @@ namespace PWIntegratorNet
             foreach (PWProvider p in providers)
             {
                 string sOdmaID = p.LocalPathToODMAID(sServerPath);
-                if (sOdmaID != "" && p.OpenFromPWEEvent != null)
+                bool bHeld = false, bCancelled = false;
+                if (sOdmaID != "" && p.OpenFromPWEEvent != null &&
+                    (bReadOnly == true ? p.OpenDocumentReadonly(sOdmaID, false) : p.OpenDocumentReadWrite(sOdmaID, ref bHeld, true, ref bCancelled, false)) != "")
                 {
                     p.OpenFromPWEEvent(p, new OpenEventArgs { OdmaID = sOdmaID, ReadOnly = bReadOnly });
                 }

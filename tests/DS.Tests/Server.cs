@@ -31,6 +31,12 @@ namespace DS.Tests
             Environment.SetEnvironmentVariable("PWINTEGRATOR_WORKDIR", WorkDir);
             Environment.SetEnvironmentVariable("PWINTEGRATOR_USER", "tester");
             Environment.SetEnvironmentVariable("PWINTEGRATOR_INSTALLPATH", Path.Combine(Root, "install"));
+            Configuration.Load();
+            Mono.Unix.UnixSymbolicLinkInfo staleMapping = new Mono.Unix.UnixSymbolicLinkInfo(Configuration.MappedDriveLetter);
+            if (staleMapping.Exists)
+            {
+                staleMapping.Delete();
+            }
             Window = new Form();
             DocStorage.Instance.AppWindow = Window;
         }
