@@ -39,6 +39,8 @@ namespace PWIntegratorNet
         public string Path;
         public int Version = 1;
         public string OutTo = "";
+        /// <summary>A permission file of a central file: its host copy lives in the central file's backup folder.</summary>
+        public bool Permission;
         public List<ReferenceInfo> References = new List<ReferenceInfo>();
     }
 
@@ -300,7 +302,17 @@ namespace PWIntegratorNet
         }
 
         /// <summary>
-        /// Copies a document from the server to the working directory.
+        /// Where the host sees a permission file "dir\central_perm.dat": "dir\central_backup\perm.dat".
+        /// </summary>
+        private static string BackupFile(string sLocal)
+        {
+            string sName = Path.GetFileName(sLocal);
+            return Path.GetDirectoryName(sLocal) + "\\" + sName.Substring(0, sName.LastIndexOf('_') + 1) + "backup\\" + sName.Substring(sName.LastIndexOf('_') + 1);
+        }
+
+        /// <summary>
+        /// Copies a document from the server to the working directory, and a permission file on to
+        /// its backup folder too.
         /// </summary>
         private string CopyOut(ServerDocument doc)
         {
@@ -311,6 +323,11 @@ namespace PWIntegratorNet
             }
             Directory.CreateDirectory(Path.GetDirectoryName(sLocal));
             File.Copy(ServerFile(doc), sLocal, true);
+            if (doc.Permission)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(BackupFile(sLocal)));
+                File.Copy(sLocal, BackupFile(sLocal), true);
+            }
             m_OpenDocs.Add(doc.OdmaID);
             return sLocal;
         }
@@ -339,7 +356,26 @@ namespace PWIntegratorNet
 
         public string OpenDocumentReadonly(string sOdmaID, bool bIsPermissionFile)
         {
-            return Update(st => { ServerDocument d = FindByID(st, sOdmaID); return d == null ? "" : CopyOut(d); }) ?? "";
+            return Update(st =>
+            {
+                ServerDocument d = FindByID(st, sOdmaID);
+                if (d == null)
+                {
+                    return "";
+                }
+                d.Permission |= bIsPermissionFile;
+                return CopyOut(d);
+            }) ?? "";
+        }
+
+        public string GetDocumentOwner(string sOdmaID)
+        {
+            return Update(st => { ServerDocument d = FindByID(st, sOdmaID); return d == null ? "" : d.OutTo; }) ?? "";
+        }
+
+        public int GetDocumentVersion(string sOdmaID)
+        {
+            return Update(st => { ServerDocument d = FindByID(st, sOdmaID); return d == null ? 0 : d.Version; });
         }
 
         public string InitLink(string sOdmaID)
@@ -412,7 +448,8 @@ namespace PWIntegratorNet
 
         /// <summary>
         /// Copies a document checked out to this user back to the server as a new version, and
-        /// releases it unless it is kept out. Open documents that reference it are told.
+        /// releases it unless it is kept out. A permission file is taken from its backup folder.
+        /// Open documents that reference it are told.
         /// </summary>
         public bool CheckInDocument(string sLocalPath, bool bKeepCheckedOut)
         {
@@ -422,6 +459,10 @@ namespace PWIntegratorNet
                 if (d == null || d.OutTo != m_sUserName || !File.Exists(sLocalPath))
                 {
                     return null;
+                }
+                if (d.Permission && File.Exists(BackupFile(sLocalPath)))
+                {
+                    File.Copy(BackupFile(sLocalPath), sLocalPath, true);
                 }
                 File.Copy(sLocalPath, ServerFile(d), true);
                 d.Version++;
@@ -463,7 +504,8 @@ namespace PWIntegratorNet
         }
 
         /// <summary>
-        /// Puts a file of the working directory on the server, checked out to this user.
+        /// Puts a file of the working directory on the server, checked out to this user; type 0 is a
+        /// permission file.
         /// </summary>
         public string CreateDocument(string sLocalPath, int iDocType)
         {
@@ -474,7 +516,7 @@ namespace PWIntegratorNet
                 {
                     return "";
                 }
-                ServerDocument d = new ServerDocument { OdmaID = NewID(st), Path = m.Groups[1].Value + "\\" + m.Groups[2].Value, OutTo = m_sUserName };
+                ServerDocument d = new ServerDocument { OdmaID = NewID(st), Path = m.Groups[1].Value + "\\" + m.Groups[2].Value, OutTo = m_sUserName, Permission = iDocType == 0 };
                 Directory.CreateDirectory(Path.GetDirectoryName(ServerFile(d)));
                 File.Copy(sLocalPath, ServerFile(d), true);
                 st.Documents.Add(d);

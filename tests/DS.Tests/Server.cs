@@ -100,6 +100,27 @@ namespace DS.Tests
             return st;
         }
 
+        /// <summary>Another user on the same data source, with a working directory of his own.</summary>
+        public static PWProvider OtherUser()
+        {
+            Environment.SetEnvironmentVariable("PWINTEGRATOR_USER", "other");
+            Environment.SetEnvironmentVariable("PWINTEGRATOR_WORKDIR", Path.Combine(Root, "otherwork"));
+            PWProvider other = new PWProvider("other", IntPtr.Zero);
+            Environment.SetEnvironmentVariable("PWINTEGRATOR_USER", "tester");
+            Environment.SetEnvironmentVariable("PWINTEGRATOR_WORKDIR", WorkDir);
+            return other;
+        }
+
+        /// <summary>Waits up to five seconds for a condition.</summary>
+        public static bool Within(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); ++i)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            return condition();
+        }
+
         public static ServerDocument Doc(string sServerPath)
         {
             return State().Documents.Single(d => d.Path == sServerPath);
@@ -131,6 +152,19 @@ namespace DS.Tests
         public void Dispose()
         {
             m_oTimer.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Records the notifications that Logger hands it.
+    /// </summary>
+    public class NotificationWindow : INotificationWindow
+    {
+        public readonly List<string> Shown = new List<string>();
+
+        public void WriteNotification(string message, string caption, NotificationPriority priority)
+        {
+            lock (Shown) Shown.Add(caption + ": " + message);
         }
     }
 }

@@ -64,15 +64,6 @@ namespace DS.Tests
             }
         }
 
-        class Window : INotificationWindow
-        {
-            public readonly List<string> Shown = new List<string>();
-            public void WriteNotification(string message, string caption, NotificationPriority priority)
-            {
-                Shown.Add(caption + ": " + message);
-            }
-        }
-
         [Fact]
         public void LoggerWritesToTheServerLogAndFiltersNotifications()
         {
@@ -85,7 +76,7 @@ namespace DS.Tests
             Assert.Contains("tester LOG_WARNING warning line", sLog);
             Assert.Contains("tester LOG_ERROR error line", sLog);
 
-            Window w = new Window();
+            NotificationWindow w = new NotificationWindow();
             Logger.SetNotificationWindow(w);
             try
             {
