@@ -12,7 +12,14 @@ using Xunit;
 namespace DS.Tests
 {
     [CollectionDefinition("server", DisableParallelization = true)]
-    public class ServerCollection { }
+    public class ServerCollection : ICollectionFixture<ServerCollection>, IDisposable
+    {
+        /// <summary>The tests leave no mapping of the drive behind.</summary>
+        public void Dispose()
+        {
+            Server.RemoveMapping();
+        }
+    }
 
     /// <summary>
     /// Points the server replacement at a fresh data source and working directory and gives
@@ -32,16 +39,22 @@ namespace DS.Tests
             Environment.SetEnvironmentVariable("PWINTEGRATOR_USER", "tester");
             Environment.SetEnvironmentVariable("PWINTEGRATOR_INSTALLPATH", Path.Combine(Root, "install"));
             Configuration.Load();
-            Mono.Unix.UnixSymbolicLinkInfo staleMapping = new Mono.Unix.UnixSymbolicLinkInfo(Configuration.MappedDriveLetter);
-            if (staleMapping.Exists)
-            {
-                staleMapping.Delete();
-            }
+            RemoveMapping();
             Window = new Form();
             DocStorage.Instance.AppWindow = Window;
         }
 
         public static string Drive { get { return Configuration.MappedDriveLetter; } }
+
+        /// <summary>Removes a mapping of the drive that a test run left.</summary>
+        public static void RemoveMapping()
+        {
+            Mono.Unix.UnixSymbolicLinkInfo mapping = new Mono.Unix.UnixSymbolicLinkInfo(Configuration.MappedDriveLetter);
+            if (mapping.Exists)
+            {
+                mapping.Delete();
+            }
+        }
 
         public static DocStorage Reset()
         {
