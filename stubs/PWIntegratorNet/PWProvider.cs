@@ -668,7 +668,8 @@ namespace PWIntegratorNet
 
         /// <summary>
         /// Lets the user pick server documents whose extension fits the filter ("descr|*.a;*.b|...||").
-        /// Returns null on cancel, "disk" for the local disk, else the documents chosen, separated by '|'.
+        /// Returns null on cancel, none with bFromDisk set for the local disk, else the documents chosen
+        /// (several are typed separated by '|').
         /// </summary>
         private List<ServerDocument> ChooseDocuments(string sTitle, string sFilter, string sHighlightOdmaID, ref bool bFromDisk)
         {
