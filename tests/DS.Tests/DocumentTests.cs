@@ -93,8 +93,7 @@ namespace DS.Tests
             Assert.Equal("tester", Server.Doc("dms00001\\m.rvt").OutTo);
             Assert.Null(ds.OpenDocumentByAppPath(Server.Drive + "\\dms00001\\none.rvt", DocType.Project, true));
 
-            string sLinkID = Server.Doc("dms00001\\l.rvt").OdmaID;
-            Server.State(st => st.Documents.Find(d => d.Path == "dms00001\\m.rvt").References.Add(new ReferenceInfo { OdmaID = sLinkID, ElementID = 7 }));
+            Server.Link("dms00001\\m.rvt", "dms00001\\l.rvt", 7);
             DsDocument oLink = null;
             Assert.Equal(ErrStatus.OpenFromDisk, ds.OpenLink(oMaster, Server.Drive + "\\dms00001\\l.rvt", 8, true, ref oLink));
             Assert.Equal(ErrStatus.OK, ds.OpenLink(oMaster, Server.Drive + "\\dms00001\\l.rvt", 7, true, ref oLink));
@@ -160,8 +159,7 @@ namespace DS.Tests
             Server.Put("dms00001\\m.rvt", "master");
             Server.Put("dms00001\\l.rvt", "link");
             Assert.True(ds.IsConnected());
-            string sLinkID = Server.Doc("dms00001\\l.rvt").OdmaID;
-            Server.State(st => st.Documents.Find(d => d.Path == "dms00001\\m.rvt").References.Add(new ReferenceInfo { OdmaID = sLinkID, ElementID = 7 }));
+            Server.Link("dms00001\\m.rvt", "dms00001\\l.rvt", 7);
             DsDocument oMaster = ds.OpenDocumentByAppPath(Server.Drive + "\\dms00001\\m.rvt", DocType.Project, true);
             DsDocument oLink = ds.OpenDocumentByAppPath(Server.Drive + "\\dms00001\\l.rvt", DocType.Project, false);
             DsDocument oChanged = null;

@@ -134,6 +134,13 @@ namespace DS.Tests
             return condition();
         }
 
+        /// <summary>Makes a server document reference another under a link's element ID.</summary>
+        public static void Link(string sMasterPath, string sLinkPath, ulong uiElementID)
+        {
+            string sLinkID = Doc(sLinkPath).OdmaID;
+            State(st => st.Documents.Find(d => d.Path == sMasterPath).References.Add(new ReferenceInfo { OdmaID = sLinkID, ElementID = uiElementID }));
+        }
+
         public static ServerDocument Doc(string sServerPath)
         {
             return State().Documents.Single(d => d.Path == sServerPath);

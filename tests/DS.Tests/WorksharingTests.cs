@@ -162,8 +162,7 @@ namespace DS.Tests
             Server.Put("dms00001\\l.rvt", "link");
             Assert.True(ds.IsConnected());
             DsDocument oCF = ds.OpenDocumentByAppPath(Central, DocType.Project, true);
-            string sLinkID = Server.Doc("dms00001\\l.rvt").OdmaID;
-            Server.State(st => st.Documents.Find(d => d.Path == "dms00001\\Model.rvt").References.Add(new ReferenceInfo { OdmaID = sLinkID, ElementID = 7 }));
+            Server.Link("dms00001\\Model.rvt", "dms00001\\l.rvt", 7);
             DsDocument oLocal = ds.CreateDSDocument(DocType.LocalCopy);
             oLocal.CentralFile = oCF;
             DsDocument oLink = null;
