@@ -77,7 +77,7 @@ namespace Example
             UIControlledApplication oApp = new UIControlledApplication(oMainWindow.Handle);
             PWRevitIntegr.RevitPlugin oPlugin = new PWRevitIntegr.RevitPlugin();
             oPlugin.OnStartup(oApp);
-            Console.WriteLine("[host] plug-in loaded. Commands: list, click <id or caption>, menu, tab <title>, explorer <dmsNNNNN\\name> [ro], activate <path>, quit");
+            Console.WriteLine("[host] plug-in loaded. Commands: list, click <id or caption>, menu, tab <title>, explorer <dmsNNNNN\\name> [ro], activate <path>, link <path>, quit");
 
             string sLine;
             while ((sLine = Console.ReadLine()) != null && sLine.Trim() != "quit")
@@ -113,6 +113,15 @@ namespace Example
                         break;
                     case "activate":
                         oApp.OpenAndActivateDocument(sArg);
+                        break;
+                    case "link":
+                        if (oApp.ActiveUIDocument == null)
+                        {
+                            Console.WriteLine("[host] no active document to link to");
+                            break;
+                        }
+                        oApp.ActiveUIDocument.Document.LinkPaths.Add(sArg);
+                        Console.WriteLine("[host] " + oApp.ActiveUIDocument.Document.PathName + " links " + sArg);
                         break;
                     default:
                         Console.WriteLine("[host] unknown command");
