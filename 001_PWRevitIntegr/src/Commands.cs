@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -64,7 +63,7 @@ namespace PWRevitIntegr
     {
         public override void Execute()
         {
-            foreach (string sLink in RevitPlugin.Instance.Application.ActiveUIDocument.Document.LinkPaths.Where(s => DocStorage.Instance.IsPathStartsWithMapppedDrive(s)))
+            foreach (string sLink in Utils.GetActiveDocumentServerLinks())
             {
                 DocStorage.Instance.UpdateLocalCopyByAppPath(sLink);
             }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
-using Autodesk.Revit.UI;
 
 namespace PWRevitIntegr
 {
@@ -18,9 +17,7 @@ namespace PWRevitIntegr
         /// </summary>
         public static bool IsReloadLinksEnabled(DS.DsDocument oDoc)
         {
-            UIDocument oActive = RevitPlugin.Instance.Application.ActiveUIDocument;
-            return oDoc.IsRemote && oActive != null &&
-                   oActive.Document.LinkPaths.Any(s => DS.DocStorage.Instance.IsPathStartsWithMapppedDrive(s));
+            return oDoc.IsRemote && Utils.GetActiveDocumentServerLinks().Any();
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.UI;
 
 namespace PWRevitIntegr
@@ -11,6 +13,15 @@ namespace PWRevitIntegr
         {
             UIDocument oActive = RevitPlugin.Instance.Application.ActiveUIDocument;
             return oActive == null ? null : DS.DocStorage.Instance.GetDocumentByAppPath(oActive.Document.PathName);
+        }
+
+        /// <summary>
+        /// The files on the mapped drive that the host's active document links; none without an active document.
+        /// </summary>
+        public static IEnumerable<string> GetActiveDocumentServerLinks()
+        {
+            UIDocument oActive = RevitPlugin.Instance.Application.ActiveUIDocument;
+            return oActive == null ? Enumerable.Empty<string>() : oActive.Document.LinkPaths.Where(s => DS.DocStorage.Instance.IsPathStartsWithMapppedDrive(s));
         }
     }
 }
