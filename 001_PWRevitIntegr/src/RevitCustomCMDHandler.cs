@@ -130,13 +130,17 @@ namespace PWRevitIntegr
 		/// <param name="parameter">The parameter.</param>
         public virtual void Execute(object parameter)
         {
-            // Cleared only if the handler returns normally; an exception leaves this button
-            // permanently disabled.
+            // Set again also when the handler throws, so the button is enabled afterwards.
             m_bCanExecute = false;
 
-            m_Handler.Execute(parameter);
-
-            m_bCanExecute = true;
+            try
+            {
+                m_Handler.Execute(parameter);
+            }
+            finally
+            {
+                m_bCanExecute = true;
+            }
         }
 
 		#endregion

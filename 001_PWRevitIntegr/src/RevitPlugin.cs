@@ -113,8 +113,14 @@ namespace PWRevitIntegr
         public void RunHostOpen()
         {
             OpenFromDiskOrRecentListStarted = true;
-            new UIFramework.RibbonGenericHandler().Execute(new Autodesk.Windows.RibbonButton { Id = Constants.HostOpenCommandId });
-            OpenFromDiskOrRecentListStarted = false;
+            try
+            {
+                new UIFramework.RibbonGenericHandler().Execute(new Autodesk.Windows.RibbonButton { Id = Constants.HostOpenCommandId });
+            }
+            finally
+            {
+                OpenFromDiskOrRecentListStarted = false;
+            }
         }
     }
 }

@@ -89,12 +89,17 @@ namespace PWRevitIntegr
                 CommandBase cmd = CommandsRegistry.GetCommand(id);
                 DS.Logger.WriteTrace("CMD STARTED: " + cmd.GetType().Name);
 
-                // The flag is only reset if cmd.Execute returns normally; an exception leaves
-                // CommandInProgress true and CanExecute returns false for every hooked command
-                // afterwards.
+                // The flag is reset also when cmd.Execute throws, so the hooked commands are
+                // enabled again afterwards.
                 RevitPlugin.Instance.CommandInProgress = true;
-                cmd.Execute();
-                RevitPlugin.Instance.CommandInProgress = false;
+                try
+                {
+                    cmd.Execute();
+                }
+                finally
+                {
+                    RevitPlugin.Instance.CommandInProgress = false;
+                }
 
                 DS.Logger.WriteTrace("CMD ENDED: " + cmd.GetType().Name);
             }
@@ -117,13 +122,19 @@ namespace PWRevitIntegr
                     CommandBase cmd = CommandsRegistry.GetCommand( ((ControlHelperExtension)button.Tag).CommandId );
                     DS.Logger.WriteTrace("CMD STARTED: " + cmd.GetType().Name);
                     RevitPlugin.Instance.CommandInProgress = true;
-                    cmd.Execute();
-                    RevitPlugin.Instance.CommandInProgress = false;
-                    DS.Logger.WriteTrace("CMD ENDED: " + cmd.GetType().Name);
+                    try
+                    {
+                        cmd.Execute();
+                    }
+                    finally
+                    {
+                        RevitPlugin.Instance.CommandInProgress = false;
+                        DS.Logger.WriteTrace("CMD ENDED: " + cmd.GetType().Name);
 
-                    // The ribbon state is revalidated after the command, since it may have changed
-                    // the active document's server state.
-                    RevitUI.ValidateRibbonState();
+                        // The ribbon state is revalidated after the command, also when it throws,
+                        // since it may have changed the active document's server state.
+                        RevitUI.ValidateRibbonState();
+                    }
                 }
                 else
                     m_oOldHandler.Execute(parameter);
@@ -136,12 +147,18 @@ namespace PWRevitIntegr
             {
                 // Both flags stay set for the whole built-in open, so closing handlers that run
                 // during it can tell it is a recent-list open; they are cleared in reverse order
-                // of setting.
+                // of setting, also when the built-in open throws.
                 RevitPlugin.Instance.CommandInProgress = true;
                 RevitPlugin.Instance.OpenFromDiskOrRecentListStarted = true;
-                m_oOldHandler.Execute(parameter);
-                RevitPlugin.Instance.OpenFromDiskOrRecentListStarted = false;
-                RevitPlugin.Instance.CommandInProgress = false;
+                try
+                {
+                    m_oOldHandler.Execute(parameter);
+                }
+                finally
+                {
+                    RevitPlugin.Instance.OpenFromDiskOrRecentListStarted = false;
+                    RevitPlugin.Instance.CommandInProgress = false;
+                }
             }
 
             else
@@ -182,10 +199,8 @@ namespace PWRevitIntegr
             if (pArgs.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
             {
                 RibbonTabCollection source = (RibbonTabCollection)pRibbonTabCollecton;
-                // The loop runs from NewStartingIndex to the end of the collection, not just over
-                // the new items, so tabs after the insertion point are processed again and their
-                // panel collections gain another subscription.
-                for (int i = pArgs.NewStartingIndex; i < source.Count; ++i)
+                // Only the new items are processed; tabs after the insertion point already are.
+                for (int i = pArgs.NewStartingIndex; i < pArgs.NewStartingIndex + pArgs.NewItems.Count; ++i)
                 {
                     // Exact type matches only; other tab subclasses are skipped.
                     if (typeof(RvtRibbonTab) == source[i].GetType() ||
@@ -207,9 +222,8 @@ namespace PWRevitIntegr
             if (pArgs.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
             {
                 RibbonPanelCollection source = (RibbonPanelCollection)pRibbonPanelCollecton;
-                // As with tabs, every panel from the insertion point to the end is reprocessed,
-                // not only the added ones.
-                for (int i = pArgs.NewStartingIndex; i < source.Count; ++i)
+                // As with tabs, only the added panels are processed.
+                for (int i = pArgs.NewStartingIndex; i < pArgs.NewStartingIndex + pArgs.NewItems.Count; ++i)
                 {
                     if (typeof(RvtRibbonPanel) == source[i].GetType() ||
                        typeof(RibbonPanel) == source[i].GetType())

@@ -71,6 +71,12 @@ namespace PWRevitIntegr.Tests
             Assert.Equal(2, Host.CommandsRun.Count);
             Assert.True(bFromDisk);
             Assert.False(Host.Plugin.CommandInProgress);
+
+            // a failing open leaves the hooked commands enabled
+            Server.Input("disk", "disk");
+            Host.ClickWhileTheHostThrows(Host.Open.Click);
+            Host.ClickWhileTheHostThrows(Host.MenuOpen.Click);
+            Assert.False(Host.Plugin.CommandInProgress || Host.Plugin.OpenFromDiskOrRecentListStarted);
         }
 
         [Fact]
@@ -91,6 +97,10 @@ namespace PWRevitIntegr.Tests
             }
             Assert.Equal(new[] { "ID_FILE_MRU_FIRST" }, Host.CommandsRun);
             Assert.Equal(new[] { "True True False" }, during);
+            Assert.False(Host.Plugin.CommandInProgress || Host.Plugin.OpenFromDiskOrRecentListStarted);
+            Assert.True(Host.Wall.IsEnabled);
+
+            Host.ClickWhileTheHostThrows(Host.Recent.Click);
             Assert.False(Host.Plugin.CommandInProgress || Host.Plugin.OpenFromDiskOrRecentListStarted);
             Assert.True(Host.Wall.IsEnabled);
         }

@@ -53,6 +53,21 @@ namespace PWRevitIntegr.Tests
             return Plugin;
         }
 
+        /// <summary>Clicks while the host's own commands throw, and expects the exception.</summary>
+        public static void ClickWhileTheHostThrows(System.Action click)
+        {
+            System.Action<string> fail = id => { throw new System.InvalidOperationException(id); };
+            RibbonGenericHandler.CommandRun += fail;
+            try
+            {
+                Xunit.Assert.Throws<System.InvalidOperationException>(click);
+            }
+            finally
+            {
+                RibbonGenericHandler.CommandRun -= fail;
+            }
+        }
+
         /// <summary>The plug-in's button with the caption of a resource.</summary>
         public static RibbonCommandItem Button(string sResource)
         {

@@ -141,6 +141,10 @@ namespace PWRevitIntegr.Tests
             Assert.Equal(new[] { Constants.HostOpenCommandId }, Host.CommandsRun);
             Assert.Equal("False True", sDuring);
             Assert.True(oButton.IsEnabled);
+
+            Host.ClickWhileTheHostThrows(oButton.Click);
+            Assert.True(oButton.IsEnabled);
+            Assert.False(Host.Plugin.OpenFromDiskOrRecentListStarted);
         }
     }
 }
