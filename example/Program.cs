@@ -76,7 +76,11 @@ namespace Example
             Form oMainWindow = new Form { Text = "Host" };
             UIControlledApplication oApp = new UIControlledApplication(oMainWindow.Handle);
             PWRevitIntegr.RevitPlugin oPlugin = new PWRevitIntegr.RevitPlugin();
-            oPlugin.OnStartup(oApp);
+            if (oPlugin.OnStartup(oApp) != Result.Succeeded)
+            {
+                Console.WriteLine("[host] the plug-in failed to start");
+                return;
+            }
             Console.WriteLine("[host] plug-in loaded. Commands: list, click <id or caption>, menu, tab <title>, explorer <dmsNNNNN\\name> [ro], activate <path>, link <path>, quit");
 
             string sLine;

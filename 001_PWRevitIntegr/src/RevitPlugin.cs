@@ -48,6 +48,9 @@ namespace PWRevitIntegr
             Instance = this;
             Application = application;
             DocStorage.ApplicationHwnd = application.MainWindowHandle;
+            // No storage is built when the server's client cannot be initialized.
+            if (DocStorage.Instance == null)
+                return Result.Failed;
             DocStorage.Instance.AppWindow = Control.FromHandle(application.MainWindowHandle);
             m_oOpenDocHandler = (sender, oDoc) => OpenInHost(oDoc);
             m_oValidateRibbonHandler = (sender, e) => RevitUI.ValidateRibbonState();

@@ -40,7 +40,8 @@ namespace DS
         private DocStorage()
         {
             // The handler resolves this assembly and the interop assembly while the provider is
-            // built; it is removed again when the constructor ends.
+            // built; it is removed again when the constructor ends. A failure is traced and
+            // thrown on, so that no half-initialized storage is handed out.
             ResolveEventHandler rh = new ResolveEventHandler(CurrentDomain_AssemblyResolve);
             AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += rh;
             AppDomain.CurrentDomain.AssemblyResolve += rh;
@@ -71,10 +72,13 @@ namespace DS
             {
                 Trace.WriteLine("Document storage initialization failed:" + ex.Message.ToString() 
                     + " " + ex.StackTrace.ToString());
-            }         
-
-            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= rh;
-            AppDomain.CurrentDomain.AssemblyResolve -= rh;
+                throw;
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= rh;
+                AppDomain.CurrentDomain.AssemblyResolve -= rh;
+            }
         }
 
         // Reinit timer procedure

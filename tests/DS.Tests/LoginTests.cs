@@ -25,6 +25,23 @@ namespace DS.Tests
         }
 
         [Fact]
+        public void NoStorageIsBuiltWhenTheServerCannotBeInitialized()
+        {
+            Server.Reset();
+            File.WriteAllText(Path.Combine(Server.Root, "not-a-folder"), "");
+            Environment.SetEnvironmentVariable("PWINTEGRATOR_DATASOURCE", Path.Combine(Server.Root, "not-a-folder", "datasource"));
+            try
+            {
+                Assert.Throws<System.Reflection.TargetInvocationException>(() => Activator.CreateInstance(typeof(DocStorage), true));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PWINTEGRATOR_DATASOURCE", Server.DataSource);
+                Configuration.Load();
+            }
+        }
+
+        [Fact]
         public void LostConnectionLogsInAgainOnNextCall()
         {
             DocStorage ds = Server.Reset();
