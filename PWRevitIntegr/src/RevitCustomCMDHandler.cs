@@ -146,11 +146,11 @@ namespace PWRevitIntegr
 		#endregion
         #region events
         public virtual event EventHandler CanExecuteChanged;
-        protected virtual void raise_CanExecuteChanged(object value0, EventArgs value1)
+        protected virtual void OnCanExecuteChanged(object sender, EventArgs e)
         {
             EventHandler eh = CanExecuteChanged;
             if (eh != null)
-                eh(value0, value1);
+                eh(sender, e);
         }
         #endregion
     }

@@ -251,11 +251,11 @@ namespace PWRevitIntegr
 
         #region events
         public virtual event System.EventHandler CanExecuteChanged;
-        protected virtual void raise_CanExecuteChanged(object value0, System.EventArgs value1)
+        protected virtual void OnCanExecuteChanged(object sender, System.EventArgs e)
         {
             System.EventHandler eh = CanExecuteChanged;
             if (eh != null)
-                eh(value0, value1);
+                eh(sender, e);
         }
         #endregion
     }
