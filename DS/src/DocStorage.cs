@@ -70,8 +70,8 @@ namespace DS
                 }
             }catch(Exception ex)
             {
-                Trace.WriteLine("Document storage initialization failed:" + ex.Message.ToString() 
-                    + " " + ex.StackTrace.ToString());
+                Trace.WriteLine("Document storage initialization failed:" + ex.Message 
+                    + " " + ex.StackTrace);
                 throw;
             }
             finally
@@ -116,7 +116,6 @@ namespace DS
         }
         public bool Uninitialize()
         {
-            bool bRet = true;
             CloseAll();
 
             m_pProvider.OpenFromPWEEvent -= m_DDEOpenDelegate;
@@ -157,7 +156,7 @@ namespace DS
             m_sMappedDriveLetter = "";
             m_htDocuments.Clear();
 
-            return bRet;
+            return true;
         }
 
         public event WorksharedFileChangedEventHandler WorksharedFileChanged;
@@ -413,7 +412,7 @@ namespace DS
         public void CloseDocument(IntPtr oAppID)
         {            
             DsDocument oDoc = GetDocumentByAppID(oAppID);
-            if (oDoc is DsDocument)
+            if (oDoc != null)
             {
                 oDoc.Close();
             }            
@@ -462,9 +461,7 @@ namespace DS
             {
                 if (m_sWorkDirPath == "")
                 {
-                    string sWorkDir = "";
-
-                    sWorkDir = m_pProvider.GetWorkingDirectory();
+                    string sWorkDir = m_pProvider.GetWorkingDirectory();
                     if (sWorkDir != "")
                     {
                         m_sWorkDirPath = sWorkDir;
@@ -1157,9 +1154,7 @@ namespace DS
                         // server settigns is set to *.*)
                         sSelectedFileExt = System.IO.Path.GetExtension(item).ToLower();
 
-                        // Path.GetExtension is applied again to an extension that is already
-                        // extracted, which returns it unchanged.
-                        if (!sListValidExt.Contains(System.IO.Path.GetExtension(sSelectedFileExt).ToLower()))
+                        if (!sListValidExt.Contains(sSelectedFileExt))
                         {
                             MessageBox.Show(Instance.AppWindow, LocalizedStrings.WrongFileExtMsg, LocalizedStrings.WarningTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             sSelectionIsRejected = true;
@@ -1571,33 +1566,33 @@ namespace DS
         {
             string sExt = sExtension.ToLower();
             DocType oDocType = DocType.Unknown;
-            if (sExt == (".rfa").ToLower())
+            if (sExt == ".rfa")
                 oDocType = DocType.Family;
-            if (sExt == (".rft").ToLower())
+            if (sExt == ".rft")
                 oDocType = DocType.FamilyTemplate;
-            if (sExt == (".rvt").ToLower())
+            if (sExt == ".rvt")
                 oDocType = DocType.Project;
-            if (sExt == (".rte").ToLower())
+            if (sExt == ".rte")
                 oDocType = DocType.ProjTemplate;
-            if (sExt == (".dwg").ToLower() || sExt == (".dxf").ToLower() || sExt == (".dgn").ToLower() || sExt == (".sat").ToLower() || sExt == (".skp").ToLower())
+            if (sExt == ".dwg" || sExt == ".dxf" || sExt == ".dgn" || sExt == ".sat" || sExt == ".skp")
                 oDocType = DocType.CADLink;
-            if (sExt == (".adsk").ToLower())
+            if (sExt == ".adsk")
                 oDocType = DocType.BuildingComp;
-            if (sExt == (".ifc").ToLower() || sExt == (".ifcxml").ToLower() || sExt == (".ifczip").ToLower())
+            if (sExt == ".ifc" || sExt == ".ifcxml" || sExt == ".ifczip")
                 oDocType = DocType.IFC;
-            if (sExt == (".bmp").ToLower() || sExt == (".gif").ToLower() || sExt == (".jpeg").ToLower() || sExt == (".jpg").ToLower() || sExt == (".png").ToLower() || sExt == (".tif").ToLower())
+            if (sExt == ".bmp" || sExt == ".gif" || sExt == ".jpeg" || sExt == ".jpg" || sExt == ".png" || sExt == ".tif")
                 oDocType = DocType.Image;
-            if (sExt == (".lin").ToLower())
+            if (sExt == ".lin")
                 oDocType = DocType.LinetypesFile;
-            if (sExt == (".pat").ToLower())
+            if (sExt == ".pat")
                 oDocType = DocType.PatternsFile;
-            if (sExt == (".adstlib").ToLower())
+            if (sExt == ".adstlib")
                 oDocType = DocType.LibraryFile;
-            if (sExt == (".xml").ToLower())
+            if (sExt == ".xml")
                 oDocType = DocType.GbXML;
-            if (sExt == (".txt").ToLower())
+            if (sExt == ".txt")
                 oDocType = DocType.TextFile;
-            if (sExt == (".dwf").ToLower() || sExt == (".dwfx").ToLower())
+            if (sExt == ".dwf" || sExt == ".dwfx")
                 oDocType = DocType.MarkupLink;
             return oDocType;
         }
@@ -1608,23 +1603,23 @@ namespace DS
             switch (doctype)
             {
                 case DocType.Project:
-                    alExt.Add((".rvt").ToLower());
+                    alExt.Add(".rvt");
                     break;
                 case DocType.Family:
-                    alExt.AddRange(new string[] { (".rfa").ToLower(), (".adsk").ToLower() });
+                    alExt.AddRange(new string[] { ".rfa", ".adsk" });
                     break;
                 case DocType.ProjTemplate:
-                    alExt.Add((".rte").ToLower());
+                    alExt.Add(".rte");
                     break;
                 case DocType.FamilyTemplate:
-                    alExt.Add((".rft").ToLower());
+                    alExt.Add(".rft");
                     break;
                 case DocType.CADLink:
-                    alExt.AddRange(new string[] { (".dwg").ToLower(), (".dxf").ToLower(), (".dgn").ToLower(), (".sat").ToLower(), (".skp").ToLower() });
+                    alExt.AddRange(new string[] { ".dwg", ".dxf", ".dgn", ".sat", ".skp" });
                     break;
                 case DocType.Image:
-                    alExt.AddRange(new string[] { (".bmp").ToLower(), (".gif").ToLower(), (".jpg").ToLower(), (".jpeg").ToLower(),
-                                                    (".tif").ToLower(), (".png").ToLower() });
+                    alExt.AddRange(new string[] { ".bmp", ".gif", ".jpg", ".jpeg",
+                                                    ".tif", ".png" });
                     break;
                 case DocType.DGNSeed:
                     alExt.Add(".dgn");
@@ -1645,7 +1640,7 @@ namespace DS
                     alExt.Add(".adstlib");
                     break;
                 case DocType.ImportView2D:
-                    alExt.AddRange(new string[] { (".rvt").ToLower(), (".adsk").ToLower() });
+                    alExt.AddRange(new string[] { ".rvt", ".adsk" });
                     break;
                 case DocType.GbXML:
                     alExt.Add(".xml");
@@ -1707,7 +1702,7 @@ namespace DS
                     }
 
                     // Ignore project template extension because PWDIalog sohuldn't use it
-                    if (sExt == (".rte").ToLower() && !bAllowProjectTemplateExt)
+                    if (sExt == ".rte" && !bAllowProjectTemplateExt)
                     {
                         continue;
                     }
@@ -2117,7 +2112,7 @@ namespace DS
                             // The warning is shown at most once per second per central file,
                             // because Revit can touch several permission files in a burst; the
                             // timestamp is refreshed on every denial.
-                            if (System.DateTime.Now.Ticks > oCFDoc.LastPermissionFileCheckoutErrorTime + System.TimeSpan.TicksPerSecond * 1)
+                            if (System.DateTime.Now.Ticks > oCFDoc.LastPermissionFileCheckoutErrorTime + System.TimeSpan.TicksPerSecond)
                             {
                                 MessageBox.Show(AppWindow, string.Format(LocalizedStrings.CFReadOnlyError, 
                                                                          Path.GetFileName(oCFDoc.AppFilePath)), 
@@ -2140,7 +2135,7 @@ namespace DS
                         if (!oCFDoc.IsWritable)
                         {
                             Logger.WriteWarning("PD " + sHandledFilePath + " is denied to modify because it is related to CF which can't be updated on server");
-                            if (System.DateTime.Now.Ticks > oCFDoc.LastPermissionFileCheckoutErrorTime + System.TimeSpan.TicksPerSecond * 1)
+                            if (System.DateTime.Now.Ticks > oCFDoc.LastPermissionFileCheckoutErrorTime + System.TimeSpan.TicksPerSecond)
                             {
                                 MessageBox.Show(AppWindow, string.Format(LocalizedStrings.CFCantBeWrittenError, 
                                                                          Path.GetFileName(oCFDoc.AppFilePath)), 
@@ -2183,7 +2178,7 @@ namespace DS
                                 }
                                 else
                                 {
-                                    if (System.DateTime.Now.Ticks > oCFDoc.LastPermissionFileCheckoutErrorTime + System.TimeSpan.TicksPerSecond * 1)
+                                    if (System.DateTime.Now.Ticks > oCFDoc.LastPermissionFileCheckoutErrorTime + System.TimeSpan.TicksPerSecond)
                                     {
                                         string sOwner = oCFDoc.GetPermissionDocumentsOwnerName();
                                         if (string.IsNullOrEmpty(sOwner))
@@ -2423,8 +2418,7 @@ namespace DS
             // True only when both a login was performed and the connection is live.
             get { return 
                 m_loginWasPerformed  &&
-                m_bIsConnected ?
-                true : false; }
+                m_bIsConnected; }
         }
 
         private void Provider_ServerConnectionLost(object sender, EventArgs e)
