@@ -22,7 +22,7 @@ namespace DS
 
         const uint DDD_REMOVE_DEFINITION = 0x00000002;
         const uint DDD_ADD_DEFINITION = 0x00000000;
-        const long REINIT_DELAY_TICKS = 1000;
+        const long REINIT_DELAY_MS = 1000;
         private const string integratorInteropName = "pwintegrator.Interop";
 
         public static IntPtr ApplicationHwnd = IntPtr.Zero;
@@ -277,7 +277,7 @@ namespace DS
                         m_pProvider.CloseDocument(m_pProvider.ODMAIDToLocalPath(e.OdmaID));
                     }
                     // reinitialize our document storage on next timeout to disable explorer integration 
-                    m_oReinitTimer.Change(REINIT_DELAY_TICKS, -1);
+                    m_oReinitTimer.Change(REINIT_DELAY_MS, -1);
                     return;
                 }
                 IntegrationEnabled = true;
@@ -1119,7 +1119,7 @@ namespace DS
 
             string sAllSelectedFiles = "";
             bool bSelectedFromDisk;
-            bool sSelectionIsRejected;
+            bool bSelectionIsRejected;
 
             do
             {
@@ -1142,7 +1142,7 @@ namespace DS
 
                 // The provider returns selected paths joined by '|'; empty entries are skipped.
                 string[] sSelectedFiles = sAllSelectedFiles.Split('|');
-                sSelectionIsRejected = false;
+                bSelectionIsRejected = false;
 
                 string sSelectedFileExt;
 
@@ -1157,7 +1157,7 @@ namespace DS
                         if (!sListValidExt.Contains(sSelectedFileExt))
                         {
                             MessageBox.Show(Instance.AppWindow, LocalizedStrings.WrongFileExtMsg, LocalizedStrings.WarningTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                            sSelectionIsRejected = true;
+                            bSelectionIsRejected = true;
                             break;
                         }
                         // The first two characters, the drive of the returned path, are replaced
@@ -1165,7 +1165,7 @@ namespace DS
                         sListLocalPath.Add(MappedDriveLetter + item.Substring(2));
                     }
                 }
-            } while (sSelectionIsRejected);
+            } while (bSelectionIsRejected);
 
             return ErrStatus.OK;
         }
@@ -1771,7 +1771,7 @@ namespace DS
             }
             
             string sSelectedFilePath;
-            DocType sDocType;
+            DocType oDocType;
 
             while (true)
             {
@@ -1811,11 +1811,11 @@ namespace DS
                         continue;
                     }
                 }
-                sDocType = GetTypeByExtension(sSelectedFileExt);
+                oDocType = GetTypeByExtension(sSelectedFileExt);
 
                 // Check that file with the same name doesn't exist because Revit main may generate these two names 
                 // internally so to prevent losing type catalog file which posses same as family file do it manually
-                if (DocType.Family == sDocType && !CanSaveTypeCatalogFile(sCurrentFilePath, sSelectedFilePath))
+                if (DocType.Family == oDocType && !CanSaveTypeCatalogFile(sCurrentFilePath, sSelectedFilePath))
                 {
                     m_pProvider.DeleteDocument(sSelectedFilePath);
                     continue;
@@ -1826,7 +1826,7 @@ namespace DS
                 }
             }
 
-            oRetDoc = CreateDSDocument(sDocType);
+            oRetDoc = CreateDSDocument(oDocType);
             oRetDoc.WorkDirFilePath = sSelectedFilePath;
             oRetDoc.DocumentODMAID = m_pProvider.LocalPathToODMAID(sSelectedFilePath);
             oRetDoc.IsReadOnly = false;
@@ -1920,8 +1920,8 @@ namespace DS
             }
 
             //create DSDocument with no owning because for Print no references will be processed
-            DocType sDocType = GetTypeByExtension(sPrintedExt);
-            DsDocument oRetDoc = CreateDSDocument(sDocType);
+            DocType oDocType = GetTypeByExtension(sPrintedExt);
+            DsDocument oRetDoc = CreateDSDocument(oDocType);
             oRetDoc.WorkDirFilePath = sPrintedFilePath;
             oRetDoc.DocumentODMAID = m_pProvider.LocalPathToODMAID(sPrintedFilePath);
             oRetDoc.IsReadOnly = false;
@@ -2448,13 +2448,13 @@ namespace DS
             
             // RFA_Catalog creates type catalog file in same location as RFA exists    
                 
-            string sNewFamilyodmaid = Path.Combine(Path.GetDirectoryName(sNewFamilyPath),
+            string sNewTypeCatalogFile = Path.Combine(Path.GetDirectoryName(sNewFamilyPath),
                                                    Path.GetFileNameWithoutExtension(sNewFamilyPath) + ".txt");
             
-            string odmaId = m_pProvider.LocalPathToODMAID(sNewFamilyodmaid);
+            string odmaId = m_pProvider.LocalPathToODMAID(sNewTypeCatalogFile);
             if (!string.IsNullOrEmpty(odmaId))
             {
-                MessageBox.Show(AppWindow, string.Format(LocalizedStrings.TypeCatalogFileExistsError, Path.GetFileName(sNewFamilyodmaid)),
+                MessageBox.Show(AppWindow, string.Format(LocalizedStrings.TypeCatalogFileExistsError, Path.GetFileName(sNewTypeCatalogFile)),
                                                          LocalizedStrings.ErrorTitle,
                                                          MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
