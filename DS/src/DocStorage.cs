@@ -57,8 +57,8 @@ namespace DS
                 m_ServerConnectionLostDelegate = 
                     new PWIntegratorNet.PWProvider.ConnectionLostEventHandler(Provider_ServerConnectionLost);
                 m_oReinitTimerDelegate = new System.Threading.TimerCallback(ReinitEventProcessor);
-                // Period -1 keeps the timer stopped until a reinit is requested.
-                m_oReinitTimer = new System.Threading.Timer(m_oReinitTimerDelegate, null, -1, -1); 
+                // An infinite due time keeps the timer stopped until a reinit is requested.
+                m_oReinitTimer = new System.Threading.Timer(m_oReinitTimerDelegate, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite); 
 
                 Configuration.Load();
                 m_cultureInfo = new System.Globalization.CultureInfo(m_pProvider.CurrentWinCultureCode);
@@ -85,7 +85,7 @@ namespace DS
         private void ReinitEventProcessor(Object stateInfo)
         {
             // The timer is stopped first so it fires only once per request.
-            m_oReinitTimer.Change(-1, -1);
+            m_oReinitTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             Uninitialize();
             Initialize();
         }
@@ -277,7 +277,7 @@ namespace DS
                         m_pProvider.CloseDocument(m_pProvider.ODMAIDToLocalPath(e.OdmaID));
                     }
                     // reinitialize our document storage on next timeout to disable explorer integration 
-                    m_oReinitTimer.Change(REINIT_DELAY_MS, -1);
+                    m_oReinitTimer.Change(REINIT_DELAY_MS, System.Threading.Timeout.Infinite);
                     return;
                 }
                 IntegrationEnabled = true;
